@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-using MxSys = MxSystemManagement;
+using MxSys = Selmeria.SystemManagement;
 
 namespace HardwareMonitor
 {

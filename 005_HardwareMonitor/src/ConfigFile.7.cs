@@ -1,7 +1,4 @@
 using Newtonsoft.Json;
-using PowerManagementService;
-using HardwareMonitor.PIDSVC;
-using static HardwareMonitor.SystemStatusStruct;
 
 namespace HardwareMonitor
 {

@@ -12,7 +12,7 @@ using System.Management;
 using System.Linq;
 using System.IO.Ports;
 using RAIDStatusLib;
-using DeviceProfile;
+using static HardwareMonitor.DeviceProfile;
 using Newtonsoft.Json;
 
 namespace HardwareMonitor

@@ -1,5 +1,5 @@
 using HardwareMonitor;
-using HardwareMonitor.MonitorItem;
+using static HardwareMonitor.MonitorItem;
 using System;
 using System.Runtime.InteropServices;
 

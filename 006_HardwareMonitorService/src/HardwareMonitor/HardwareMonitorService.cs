@@ -41,35 +41,35 @@ namespace HardwareMonitor
         IntPtr hFile = IntPtr.Zero;
 
         IntPtr handleOfCpuStatus = IntPtr.Zero;
-        private MonitorItem.MXCPUSTATUS dataPoorOfCpuStatus;
+        private MonitorItem.MXcpuStatus dataPoorOfCpuStatus;
 
         IntPtr handleOfMemoryStatus = IntPtr.Zero;
-        private MonitorItem.MXMEMORYSTATUS dataPoorOfMemoryStatus;
+        private MonitorItem.MXMemoryStatus dataPoorOfMemoryStatus;
 
         IntPtr[] handleOfPartitionStatus;
         IntPtr[] handleOfDiskInfo;
 
         IntPtr handleOfDiskItemCount = IntPtr.Zero;
-        private MonitorItem.MXDISKSTATUS dataPoorOfDiskStatus;
-        private MonitorItem.MXDISKITEMCOUNT dataPoorOfDiskItemCount;
+        private MonitorItem.MXDiskStatus dataPoorOfDiskStatus;
+        private MonitorItem.MXDiskItemCount dataPoorOfDiskItemCount;
 
         IntPtr handleOfMainboardStatus = IntPtr.Zero;
-        private MonitorItem.MXMAINBOARDSTATUS dataPoorOfMainboardStatus;
+        private MonitorItem.MXMainboardStatus dataPoorOfMainboardStatus;
 
         IntPtr handleOfNetworkCount = IntPtr.Zero;
         private int dataPoorOfNetworkCount;
 
         IntPtr[] handleOfNetworkStatus;
-        private MonitorItem.MXNETWORKSTATUS dataPoorOfNetworkStatus;
+        private MonitorItem.MXNetworkStatus dataPoorOfNetworkStatus;
 
         IntPtr handleOfSerialStatus = IntPtr.Zero;
-        private MonitorItem.MXSERIALSTATUS dataPoorOfSerialStatus;
+        private MonitorItem.MXSerialStatus dataPoorOfSerialStatus;
 
         IntPtr handleOfRAIDItemCount = IntPtr.Zero;
         private int dataPoorOfRAIDItemCount;
 
         IntPtr[] handleOfRaidStatus;
-        private MonitorItem.MXRAIDSTATUS[] dataPoorOfRaidStatus;
+        private MonitorItem.MXraidStatus[] dataPoorOfRaidStatus;
 
         Win32.SECURITY_ATTRIBUTES securityAttributesOfCpuStatus;
         Win32.SECURITY_ATTRIBUTES securityAttributesOfMemoryStatus;
@@ -97,7 +97,7 @@ namespace HardwareMonitor
 
         DateTime currentDate;
 
-        DeviceProfile.DeviceProfileSettings deviceProfileSetting;
+        DeviceProfile.DeviceProfileConfiguration deviceProfileSetting;
         DeviceProfile deviceProfile;
 
 
@@ -110,7 +110,7 @@ namespace HardwareMonitor
 
         SharedMemory sharedMemory = new SharedMemory();
 
-        MonitorItem.MXNETWORKSTATUS networkStatus;
+        MonitorItem.MXNetworkStatus networkStatus;
         StringBuilder deviceName;
         int serialPortCount;
         List<string> networkNameArray;
@@ -125,6 +125,14 @@ namespace HardwareMonitor
         /////////////////////////////////////////////////////////////////////////
         #region Constructor & Destructor
         /////////////////////////////////////////////////////////////////////////
+
+        /// <summary>
+        /// The start that the service control manager calls.
+        /// </summary>
+        public static void Main()
+        {
+            ServiceBase.Run(new HardwareMonitorService());
+        }
 
         /// <summary>
         /// Create instance.
@@ -147,26 +155,29 @@ namespace HardwareMonitor
 
             monitorItem = new MonitorItem();
 
-            deviceName = new StringBuilder();
-            MonitorItem.GetDeviceName(ref deviceName);
+            string modelName = string.Empty;
+            MonitorItem.GetDeviceName(ref modelName);
+            deviceName = new StringBuilder(modelName);
 
             networkNameArray = new List<string>();
             MonitorItem.GetPhysicalNetworkAdapters(ref networkNameArray);
             monitorNetworkCount = networkNameArray.Count();
 
-            networkStatus = new MonitorItem.MXNETWORKSTATUS()
+            networkStatus = new MonitorItem.MXNetworkStatus()
             {
-                lanPortStatus = new List<MonitorItem.MXNETWORKITEMSTATUS>(),
+                lanPortStatus = new List<MonitorItem.MXNetworkItemStatus>(),
                 networkCards = NetworkInterface.GetAllNetworkInterfaces()
             };
 
             serialPortCount = SerialPort.GetPortNames().Count();
 
             deviceProfile = new DeviceProfile();
-            deviceProfileSetting = new DeviceProfile.DeviceProfileSettings();
-            deviceProfile.ReadDeviceProfile(deviceName.ToString(), ref deviceProfileSetting);
+            MonitorItem.ModelInfo modelInfo = new MonitorItem.ModelInfo();
+            MonitorItem.GetModelInfo(ref modelInfo);
+            deviceProfileSetting = new DeviceProfile.DeviceProfileConfiguration();
+            DeviceProfile.ReadDeviceProfile(modelInfo, ref deviceProfileSetting);
 
-            List<MonitorItem.MXRAIDSTATUS> raidArray = new List<MonitorItem.MXRAIDSTATUS>();
+            List<MonitorItem.MXraidStatus> raidArray = new List<MonitorItem.MXraidStatus>();
             MonitorItem.GetRaidStatusFromDevice(ref raidArray);
             dataPoorOfRAIDItemCount = raidArray.Count();
 
@@ -185,7 +196,7 @@ namespace HardwareMonitor
 
             /* Update DiskItemCount info */
             MonitorItem.GetTotalDiskInfo();
-            MonitorItem.MXDISKITEMCOUNT tempDiskCount = new MonitorItem.MXDISKITEMCOUNT()
+            MonitorItem.MXDiskItemCount tempDiskCount = new MonitorItem.MXDiskItemCount()
             {
                 physicalPortCount = MonitorItem.GetTotalPortCount(),
                 physicalDiskCount = MonitorItem.GetTotalDiskCount()
@@ -263,13 +274,13 @@ namespace HardwareMonitor
             // share NormalValueChecker.
             _HardwareMonitorItemHandleLookup = new Dictionary<Alert.HardwareMonitorItem, Action<Alert.AlertSetting>>()
             {
-                { Alert.HardwareMonitorItem.CpuUsage, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
-                { Alert.HardwareMonitorItem.CpuTemperature, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
+                { Alert.HardwareMonitorItem.CPUUsage, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
+                { Alert.HardwareMonitorItem.CPUTemperature, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
                 { Alert.HardwareMonitorItem.MemoryUsage, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
                 { Alert.HardwareMonitorItem.PartitionUsage, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
                 { Alert.HardwareMonitorItem.MainboardTemperature, alert => valueChecker.AddTriggerAlert(new NormalValueChecker() { _triggerAlert = alert }) },
                 { Alert.HardwareMonitorItem.MainboardPower, alert => valueChecker.AddTriggerAlert(new PowerLostChecker() { _triggerAlert = alert }) },
-                { Alert.HardwareMonitorItem.Network, alert => valueChecker.AddTriggerAlert(new DisconnectionChecker() { _triggerAlert = alert }) },
+                { Alert.HardwareMonitorItem.NetworkConnection, alert => valueChecker.AddTriggerAlert(new DisconnectionChecker() { _triggerAlert = alert }) },
                 { Alert.HardwareMonitorItem.DiskHealth, alert => valueChecker.AddTriggerAlert(new DiskHealthChecker() { _triggerAlert = alert }) }
             };
         }
@@ -283,15 +294,15 @@ namespace HardwareMonitor
             // they see the values written by this tick's Update methods.
             _HardwareMonitorItemHandleUpdate = new Dictionary<Alert.HardwareMonitorItem, Action<int, Alert.AlertSetting>>()
             {
-                { Alert.HardwareMonitorItem.CpuUsage, (index, alert) =>
+                { Alert.HardwareMonitorItem.CPUUsage, (index, alert) =>
                     valueChecker.UpdateMonitorValue(index, (int)dataPoorOfCpuStatus.averageUsageInPercentage) },
-                { Alert.HardwareMonitorItem.CpuTemperature, (index, alert) =>
+                { Alert.HardwareMonitorItem.CPUTemperature, (index, alert) =>
                     valueChecker.UpdateMonitorValue(index, (int)dataPoorOfCpuStatus.temperature / 1000) },
                 { Alert.HardwareMonitorItem.MemoryUsage, (index, alert) =>
                     valueChecker.UpdateMonitorValue(index, (int)dataPoorOfMemoryStatus.totalUsageInPercentage) },
                 { Alert.HardwareMonitorItem.PartitionUsage, (index, alert) =>
                     {
-                        foreach (MonitorItem.MXPARTITIONSTATUS partition in dataPoorOfDiskStatus.partitionStatus)
+                        foreach (MonitorItem.MXPartitionStatus partition in dataPoorOfDiskStatus.partitionStatus)
                         {
                             // A partition alert matches only when its friendlyName is exactly the
                             // drive string followed by " partition usage". If no partition
@@ -307,9 +318,9 @@ namespace HardwareMonitor
                     valueChecker.UpdateMonitorValue(index, (int)dataPoorOfMainboardStatus.temperature / 1000) },
                 { Alert.HardwareMonitorItem.MainboardPower, (index, alert) =>
                     valueChecker.UpdateMonitorValue(index, dataPoorOfMainboardStatus.powerIndicator) },
-                { Alert.HardwareMonitorItem.Network, (index, alert) =>
+                { Alert.HardwareMonitorItem.NetworkConnection, (index, alert) =>
                     {
-                        foreach (MonitorItem.MXNETWORKITEMSTATUS network in dataPoorOfNetworkStatus.lanPortStatus)
+                        foreach (MonitorItem.MXNetworkItemStatus network in dataPoorOfNetworkStatus.lanPortStatus)
                         {
                             if (alert.friendlyName.CompareTo(network.netConnectionID) == 0)
                             {
@@ -319,7 +330,7 @@ namespace HardwareMonitor
                     } },
                 { Alert.HardwareMonitorItem.DiskHealth, (index, alert) =>
                     {
-                        foreach (MonitorItem.MXDISKINFO disk in dataPoorOfDiskStatus.diskInfo)
+                        foreach (MonitorItem.MXDiskInfo disk in dataPoorOfDiskStatus.diskInfo)
                         {
                             if (alert.friendlyName != null && alert.friendlyName.CompareTo(disk.serialNumber) == 0)
                             {
@@ -411,12 +422,12 @@ namespace HardwareMonitor
             _scanInterval = _scanInterval > 0 ? _scanInterval : 5;
 
             // The counters are set up before the first tick reads them.
-            MonitorItem.InitialiseCPUCounter();
+            MonitorItem.InitializeCPUCounter();
       
             // This is the baseline for the partition-count comparison in AlertOutputAction.
             monitorPartitionCount = DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable).Count();
 
-            MonitorItem.InitialiseMemoryPerformanceCounter();
+            MonitorItem.InitializeMemoryPerformanceCounter();
 
             // Both events only refresh the cached interface list that UpdateNetworkStatus reads.
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChangedCallback);
@@ -570,7 +581,7 @@ namespace HardwareMonitor
         {
             /* CPU status */
             securityAttributesOfCpuStatus = new Win32.SECURITY_ATTRIBUTES();
-            dataPoorOfCpuStatus = new MonitorItem.MXCPUSTATUS();
+            dataPoorOfCpuStatus = new MonitorItem.MXcpuStatus();
             // The Global\ prefix puts the mapping in the namespace shared by all sessions, so
             // tools in other sessions can open it. Names and Marshal.SizeOf sizes are the contract
             // with readers, and changing either a name or a struct layout breaks them.
@@ -581,7 +592,7 @@ namespace HardwareMonitor
 
             /* Memory status */
             securityAttributesOfMemoryStatus = new Win32.SECURITY_ATTRIBUTES();
-            dataPoorOfMemoryStatus = new MonitorItem.MXMEMORYSTATUS();
+            dataPoorOfMemoryStatus = new MonitorItem.MXMemoryStatus();
             sharedMemory.CreateSharedMemory(ref handleOfMemoryStatus,
                     "Global\\HardwareMonitorMemoryStatus",
                     Marshal.SizeOf(dataPoorOfMemoryStatus),
@@ -595,10 +606,10 @@ namespace HardwareMonitor
             securityAttributesOfPartitionStatus = new Win32.SECURITY_ATTRIBUTES[26];
             securityAttributesOfDiskInfo = new Win32.SECURITY_ATTRIBUTES[16];
 
-            dataPoorOfDiskStatus = new MonitorItem.MXDISKSTATUS()
+            dataPoorOfDiskStatus = new MonitorItem.MXDiskStatus()
             {
-                partitionStatus = new MonitorItem.MXPARTITIONSTATUS[26],
-                diskInfo = new MonitorItem.MXDISKINFO[16]
+                partitionStatus = new MonitorItem.MXPartitionStatus[26],
+                diskInfo = new MonitorItem.MXDiskInfo[16]
             };
 
             for (int i = 0; i < 26; i++)
@@ -621,7 +632,7 @@ namespace HardwareMonitor
 
             /* Disk Count*/
             securityAttributesOfDiskCount = new Win32.SECURITY_ATTRIBUTES();
-            dataPoorOfDiskItemCount = new MonitorItem.MXDISKITEMCOUNT();
+            dataPoorOfDiskItemCount = new MonitorItem.MXDiskItemCount();
             sharedMemory.CreateSharedMemory(ref handleOfDiskItemCount,
                 "Global\\HardwareMonitorDiskItemCount",
                 Marshal.SizeOf(dataPoorOfDiskItemCount),
@@ -629,7 +640,7 @@ namespace HardwareMonitor
 
             /* Mainboard Status */
             securityAttributesOfMainboardStatus = new Win32.SECURITY_ATTRIBUTES();
-            dataPoorOfMainboardStatus = new MonitorItem.MXMAINBOARDSTATUS();
+            dataPoorOfMainboardStatus = new MonitorItem.MXMainboardStatus();
             sharedMemory.CreateSharedMemory(ref handleOfMainboardStatus,
                         "Global\\HardwareMonitorMainboardStatus",
                         Marshal.SizeOf(dataPoorOfMainboardStatus),
@@ -646,12 +657,12 @@ namespace HardwareMonitor
             /* Network Status */
             handleOfNetworkStatus = new IntPtr[50];
             securityAttributesOfNetworkStatus = new Win32.SECURITY_ATTRIBUTES[50];
-            dataPoorOfNetworkStatus = new MonitorItem.MXNETWORKSTATUS()
+            dataPoorOfNetworkStatus = new MonitorItem.MXNetworkStatus()
             {
-                lanPortStatus = new List<MonitorItem.MXNETWORKITEMSTATUS>()
+                lanPortStatus = new List<MonitorItem.MXNetworkItemStatus>()
             };
             // Used only to size each network mapping.
-            MonitorItem.MXNETWORKITEMSTATUS aNetworkItemSettings = new MonitorItem.MXNETWORKITEMSTATUS();
+            MonitorItem.MXNetworkItemStatus aNetworkItemSettings = new MonitorItem.MXNetworkItemStatus();
             for (int i = 0; i < 50; i++)
             {
                 sharedMemory.CreateSharedMemory(
@@ -664,7 +675,7 @@ namespace HardwareMonitor
 
             /* Serial port Status */
             securityAttributesOfSerialStatus = new Win32.SECURITY_ATTRIBUTES();
-            dataPoorOfSerialStatus = new MonitorItem.MXSERIALSTATUS();
+            dataPoorOfSerialStatus = new MonitorItem.MXSerialStatus();
             sharedMemory.CreateSharedMemory(ref handleOfSerialStatus,
                 "Global\\HardwareMonitorSerialStatus",
                 Marshal.SizeOf(dataPoorOfSerialStatus),
@@ -681,7 +692,7 @@ namespace HardwareMonitor
             handleOfRaidStatus = new IntPtr[26];
 
             securityAttributesOfRaidStatus = new Win32.SECURITY_ATTRIBUTES[26];
-            dataPoorOfRaidStatus = new MonitorItem.MXRAIDSTATUS[26];
+            dataPoorOfRaidStatus = new MonitorItem.MXraidStatus[26];
 
             for (int i = 0; i < 26; i++)
             {
@@ -731,10 +742,10 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateCpuStatus()
         {
-            MonitorItem.MXCPUSTATUS cpuStatus = new MonitorItem.MXCPUSTATUS();
+            MonitorItem.MXcpuStatus cpuStatus = new MonitorItem.MXcpuStatus();
 
             // get CPU loading info
-            MonitorItem.GetCpuStatusFromDevice(ref cpuStatus);
+            MonitorItem.GetCpuStatusFromDevice(deviceProfileSetting, ref cpuStatus);
 
             dataPoorOfCpuStatus.logicCount = cpuStatus.logicCount;
             dataPoorOfCpuStatus.averageUsageInPercentage = cpuStatus.averageUsageInPercentage;
@@ -755,10 +766,10 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateMemoryStatus()
         {
-            MonitorItem.MXMEMORYSTATUS memoryStatus = new MonitorItem.MXMEMORYSTATUS();
+            MonitorItem.MXMemoryStatus memoryStatus = new MonitorItem.MXMemoryStatus();
 
             // get memory usage info
-            MonitorItem.GetMemoryStatusFromDevice(ref memoryStatus);
+            MonitorItem.GetMemoryStatusFromDevice(deviceProfileSetting, ref memoryStatus);
 
             dataPoorOfMemoryStatus.totalUsageInPercentage = memoryStatus.totalUsageInPercentage;
             dataPoorOfMemoryStatus.totalSizeInMegaBytes = memoryStatus.totalSizeInMegaBytes;
@@ -776,13 +787,13 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateDiskStatus()
         {
-            MonitorItem.MXDISKSTATUS diskStatus = new MonitorItem.MXDISKSTATUS()
+            MonitorItem.MXDiskStatus diskStatus = new MonitorItem.MXDiskStatus()
             {
-                partitionStatus = new MonitorItem.MXPARTITIONSTATUS[26],
-                diskInfo = new MonitorItem.MXDISKINFO[16]
+                partitionStatus = new MonitorItem.MXPartitionStatus[26],
+                diskInfo = new MonitorItem.MXDiskInfo[16]
             };
 
-            MonitorItem.MXDISKITEMCOUNT diskItemCount = new MonitorItem.MXDISKITEMCOUNT();
+            MonitorItem.MXDiskItemCount diskItemCount = new MonitorItem.MXDiskItemCount();
 
             // get partition usage info
             MonitorItem.GetPartitionStatusFromDevice(ref diskStatus);
@@ -870,9 +881,9 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateMainboardStatus()
         {
-            MonitorItem.MXMAINBOARDSTATUS boardStatus = new MonitorItem.MXMAINBOARDSTATUS();
+            MonitorItem.MXMainboardStatus boardStatus = new MonitorItem.MXMainboardStatus();
 
-            MonitorItem.GetMainboardStatusFromDevice(ref boardStatus);
+            MonitorItem.GetMainboardStatusFromDevice(deviceProfileSetting, ref boardStatus);
             
             dataPoorOfMainboardStatus.temperature = boardStatus.temperature;
             dataPoorOfMainboardStatus.voltage5V = boardStatus.voltage5V;
@@ -909,7 +920,7 @@ namespace HardwareMonitor
             }
             MonitorItem.GetNetworkStatusFromDevice(ref networkStatus, networkNameArray);
             
-            foreach (MonitorItem.MXNETWORKITEMSTATUS network in networkStatus.lanPortStatus)
+            foreach (MonitorItem.MXNetworkItemStatus network in networkStatus.lanPortStatus)
             {
                 dataPoorOfNetworkStatus.lanPortStatus.Add(network);
 
@@ -928,7 +939,7 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateSerialStatus()
         {
-            MonitorItem.MXSERIALSTATUS serialStatus = new MonitorItem.MXSERIALSTATUS();
+            MonitorItem.MXSerialStatus serialStatus = new MonitorItem.MXSerialStatus();
 
             MonitorItem.GetSerialPortStatusFromDevice(ref serialStatus);
 
@@ -945,7 +956,7 @@ namespace HardwareMonitor
         /// </summary>
         public void UpdateRaidStatus()
         {
-            List<MonitorItem.MXRAIDSTATUS> raidArray = new List<MonitorItem.MXRAIDSTATUS>();
+            List<MonitorItem.MXraidStatus> raidArray = new List<MonitorItem.MXraidStatus>();
             MonitorItem.GetRaidStatusFromDevice(ref raidArray);
             dataPoorOfRAIDItemCount = raidArray.Count();
 
