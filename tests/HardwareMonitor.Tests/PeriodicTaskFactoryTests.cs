@@ -21,8 +21,8 @@ namespace HardwareMonitor.Tests
             Assert.Equal(1, Runs(Timeout.Infinite, maxIterations: 5));
             Assert.Equal(0, Runs(10, maxIterations: 0));
             Assert.Equal(3, Runs(10, maxIterations: 3));
-            // Duration counts the waits: the third wait brings the elapsed time to the duration.
-            Assert.Equal(3, Runs(100, duration: 300));
+            // Duration counts the waits: the third wait takes the elapsed time past the duration.
+            Assert.Equal(3, Runs(100, duration: 250));
         }
     }
 }

@@ -39,6 +39,14 @@ namespace HardwareMonitor.Tests
             return folder;
         }
 
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
         public static string Shell(string folder, string command)
         {
             return Run(folder, "sh", "-c \"" + command + "\"", out int exitCode);

@@ -205,6 +205,8 @@ namespace HardwareMonitor
             dataPoorOfDiskItemCount.physicalPortCount = tempDiskCount.physicalPortCount;
             dataPoorOfDiskItemCount.physicalDiskCount = tempDiskCount.physicalDiskCount;
             sharedMemory.UpdateSharedMemory(handleOfDiskItemCount, dataPoorOfDiskItemCount);
+            // The disk health alerts are named by the serial numbers published here.
+            UpdateDiskStatus();
 
             alertSettingList = new List<Alert.AlertSetting>();
             // triggerAlertList must exist before GetAlertSettingList, which clears and refills it.
