@@ -41,6 +41,10 @@ namespace HardwareMonitor.Tests
             config["Mainboard"]["Power"]["EnableAlertOutput"] = 0;
             config["DiskHealth"]["EnableAlarm"] = 1;
             config["DiskHealth"]["EnableAlertOutput"] = 0;
+            config["Partition"]["3"]["EnableAlarm"] = 1;
+            config["Partition"]["3"]["ThresholdMax"] = 0;
+            config["Partition"]["3"]["EnablePeriod"] = 0;
+            config["Partition"]["3"]["EnableAlertOutput"] = 0;
             File.WriteAllText(Path.Combine(folder, "HardwareMonitor.json"), config.ToString());
             string board = Path.Combine(folder, "board.txt");
             string sampleBoard = File.ReadAllText(Environment.GetEnvironmentVariable("HWMON_BOARD"));
@@ -53,7 +57,7 @@ namespace HardwareMonitor.Tests
             sharedMemory.CreateSharedMemory(ref cpuMapping, "Global\\HardwareMonitorCpuStatus", Marshal.SizeOf(typeof(MonitorItem.MXcpuStatus)), ref securityAttributes);
             sharedMemory.UpdateSharedMemory(cpuMapping, new MonitorItem.MXcpuStatus());
 
-            var startInfo = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(folder, "lock") + " HardwareMonitorService.exe")
+            var startInfo = new ProcessStartInfo("unshare", "-m --propagation private mono-service --debug -d:" + folder + " -l:" + Path.Combine(folder, "lock") + " HardwareMonitorService.exe")
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,
@@ -72,7 +76,9 @@ namespace HardwareMonitor.Tests
             try
             {
                 var cpu = new MonitorItem.MXcpuStatus();
+                // The RAID status is the last reading of a tick.
                 Programs.WaitFor(() => { SharedMemory.GetCpuStatusFromSharedMemory(ref cpu); return cpu.logicCount > 0; }, 60);
+                Programs.WaitFor(() => ReadMapping<int>("Global\\HardwareMonitorRAIDItemCount") == 1);
                 Assert.Equal((uint)Environment.ProcessorCount, cpu.logicCount);
                 Assert.Equal(45000, cpu.temperature);
                 Assert.Equal(1100, cpu.coreVoltage);
@@ -81,7 +87,7 @@ namespace HardwareMonitor.Tests
                 SharedMemory.GetMemoryStatusFromSharedMemory(ref memory);
                 Assert.True(memory.totalSizeInMegaBytes > 0);
                 var mainboard = new MonitorItem.MXMainboardStatus();
-                Programs.WaitFor(() => { SharedMemory.GetMainboardStatusFromSharedmemory(ref mainboard); return mainboard.temperature != 0; });
+                SharedMemory.GetMainboardStatusFromSharedmemory(ref mainboard);
                 Assert.Equal(38000, mainboard.temperature);
                 Assert.Equal(3, mainboard.powerIndicator);
 
@@ -106,7 +112,6 @@ namespace HardwareMonitor.Tests
                 var serial = new MonitorItem.MXSerialStatus { eachPortInUse = 7 };
                 SharedMemory.GetSerialPortStatusFromSharedMemory(ref serial);
                 Assert.Equal(0u, serial.eachPortInUse);
-                Assert.Equal(1, ReadMapping<int>("Global\\HardwareMonitorRAIDItemCount"));
                 Assert.Equal("Volume_0000", ReadMapping<MonitorItem.MXraidStatus>("Global\\HardwareMonitorRAIDStatus0").volumeName);
 
                 var alertSettings = new ConfigFile.AlertSettings();
@@ -133,6 +138,15 @@ namespace HardwareMonitor.Tests
                 Assert.Contains("Mainboard power 2 lost. ", events());
                 Assert.Contains("Getting the disk health status error messages from disk : DISK0SERIAL01.", events());
                 Assert.Equal(2, relay().Length);
+
+                // A new drive, D:, in the service's own mount namespace reloads the alert settings
+                // and the checkers, and D:'s settings then apply.
+                Assert.DoesNotContain("D:\\ partition usage", events());
+                Programs.Shell(folder, "mkdir drive && nsenter -t " + service.Id + " -m mount --bind / " + Path.Combine(folder, "drive"));
+                Programs.WaitFor(() => events().Contains("D:\\ partition usage"));
+                Assert.Matches(@"D:\\ partition usage : \d+ % over the threshold : 0 %\.", events());
+                SharedMemory.GetPartitionStatusFromSharedMemory(ref diskStatus);
+                Assert.Equal(new[] { "C:\\", "D:\\" }, diskStatus.partitionStatus.Take(2).Select(p => p.drive));
             }
             finally
             {

@@ -188,6 +188,28 @@ namespace HardwareMonitor.Tests
         }
 
         [Fact]
+        public void SensorsTakeTheProfileOffsetAndUnsupportedOnesReadMinusOne()
+        {
+            var profile = new DeviceProfile.DeviceProfileConfiguration();
+            DeviceProfile.ReadDeviceProfile(new MonitorItem.ModelInfo { modelName = "BOARD1234-", serialNumber = "SERIAL1" }, ref profile);
+            profile.cpuConfiguration.temperature.offset = 5000;
+            profile.cpuConfiguration.voltage.supported = 0;
+            profile.mainboardConfiguration.temperature.supported = 0;
+            profile.powerIndicatorConfiguration.supported = 0;
+            MonitorItem.InitializeCPUCounter();
+            var cpu = new MonitorItem.MXcpuStatus();
+            MonitorItem.GetCpuStatusFromDevice(profile, ref cpu);
+            Assert.Equal(40000, cpu.temperature);
+            Assert.Equal(-1, cpu.coreVoltage);
+
+            var mainboard = new MonitorItem.MXMainboardStatus { powerIndicator = 7 };
+            MonitorItem.GetMainboardStatusFromDevice(profile, ref mainboard);
+            Assert.Equal(-1, mainboard.temperature);
+            Assert.Equal(5000, mainboard.voltage5V);
+            Assert.Equal(7, mainboard.powerIndicator);
+        }
+
+        [Fact]
         public void MemoryTotalComesFromGlobalMemoryStatusEx()
         {
             MonitorItem.InitializeMemoryPerformanceCounter();
