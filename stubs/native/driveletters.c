@@ -537,43 +537,18 @@ FILE *fopen64(const char *path, const char *mode)
 
 /* ---- sizes, type and existence of "X:\" names -------------------------------------------- */
 
-/* The root is C:, which the callers want as a fixed disk even when "/" is an overlay. */
-static void fix_root_type(const char *name, const char *mapped, unsigned long *type)
-{
-    if (mapped != name && strcmp(mapped, "/") == 0 && !is_disk_type(*type))
-        *type = 0xEF53;
-}
-
 int statfs(const char *path, struct statfs *buf)
 {
     char tmp[4096];
-    const char *p;
-    int r;
     REAL(statfs);
-    p = map_drive(path, tmp, sizeof tmp);
-    r = real_fn(p, buf);
-    if (r == 0) {
-        unsigned long t = (unsigned long)buf->f_type;
-        fix_root_type(path, p, &t);
-        buf->f_type = t;
-    }
-    return r;
+    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
 }
 
 int statfs64(const char *path, struct statfs64 *buf)
 {
     char tmp[4096];
-    const char *p;
-    int r;
     REAL(statfs64);
-    p = map_drive(path, tmp, sizeof tmp);
-    r = real_fn(p, buf);
-    if (r == 0) {
-        unsigned long t = (unsigned long)buf->f_type;
-        fix_root_type(path, p, &t);
-        buf->f_type = t;
-    }
-    return r;
+    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
 }
 
 int statvfs(const char *path, struct statvfs *buf)
