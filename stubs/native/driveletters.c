@@ -537,58 +537,20 @@ FILE *fopen64(const char *path, const char *mode)
 
 /* ---- sizes, type and existence of "X:\" names -------------------------------------------- */
 
-int statfs(const char *path, struct statfs *buf)
-{
-    char tmp[4096];
-    REAL(statfs);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
+/* Each of these looks a drive's name up as its mount point. */
+#define MAPPED(name, type) \
+    int name(const char *path, type *buf) \
+    { \
+        char tmp[4096]; \
+        REAL(name); \
+        return real_fn(map_drive(path, tmp, sizeof tmp), buf); \
+    }
 
-int statfs64(const char *path, struct statfs64 *buf)
-{
-    char tmp[4096];
-    REAL(statfs64);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int statvfs(const char *path, struct statvfs *buf)
-{
-    char tmp[4096];
-    REAL(statvfs);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int statvfs64(const char *path, struct statvfs64 *buf)
-{
-    char tmp[4096];
-    REAL(statvfs64);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int stat(const char *path, struct stat *buf)
-{
-    char tmp[4096];
-    REAL(stat);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int lstat(const char *path, struct stat *buf)
-{
-    char tmp[4096];
-    REAL(lstat);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int stat64(const char *path, struct stat64 *buf)
-{
-    char tmp[4096];
-    REAL(stat64);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
-
-int lstat64(const char *path, struct stat64 *buf)
-{
-    char tmp[4096];
-    REAL(lstat64);
-    return real_fn(map_drive(path, tmp, sizeof tmp), buf);
-}
+MAPPED(statfs, struct statfs)
+MAPPED(statfs64, struct statfs64)
+MAPPED(statvfs, struct statvfs)
+MAPPED(statvfs64, struct statvfs64)
+MAPPED(stat, struct stat)
+MAPPED(lstat, struct stat)
+MAPPED(stat64, struct stat64)
+MAPPED(lstat64, struct stat64)
