@@ -413,131 +413,28 @@ static int mountinfo_fd(const char *path, int flags)
     return rewritten_fd(flags);
 }
 
-int open(const char *path, int flags, ...)
-{
-    va_list ap;
-    mode_t mode;
-    int fd;
-    REAL(open);
-    va_start(ap, flags);
-    mode = mode_arg(flags, ap);
-    va_end(ap);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(path, flags, mode);
-}
+/* Mono opens mountinfo with open(), open64() where it is built with large-file names. */
+#define OPEN(name) \
+    int name(const char *path, int flags, ...) \
+    { \
+        va_list ap; \
+        mode_t mode; \
+        int fd; \
+        REAL(name); \
+        va_start(ap, flags); \
+        mode = mode_arg(flags, ap); \
+        va_end(ap); \
+        if ((fd = mountinfo_fd(path, flags)) >= 0) \
+            return fd; \
+        return real_fn(path, flags, mode); \
+    }
 
-int open64(const char *path, int flags, ...)
-{
-    va_list ap;
-    mode_t mode;
-    int fd;
-    REAL(open64);
-    va_start(ap, flags);
-    mode = mode_arg(flags, ap);
-    va_end(ap);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(path, flags, mode);
-}
-
-int __open_2(const char *path, int flags)
-{
-    int fd;
-    REAL(__open_2);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(path, flags);
-}
-
-int __open64_2(const char *path, int flags)
-{
-    int fd;
-    REAL(__open64_2);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(path, flags);
-}
-
-int openat(int dirfd, const char *path, int flags, ...)
-{
-    va_list ap;
-    mode_t mode;
-    int fd;
-    REAL(openat);
-    va_start(ap, flags);
-    mode = mode_arg(flags, ap);
-    va_end(ap);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(dirfd, path, flags, mode);
-}
-
-int openat64(int dirfd, const char *path, int flags, ...)
-{
-    va_list ap;
-    mode_t mode;
-    int fd;
-    REAL(openat64);
-    va_start(ap, flags);
-    mode = mode_arg(flags, ap);
-    va_end(ap);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(dirfd, path, flags, mode);
-}
-
-int __openat_2(int dirfd, const char *path, int flags)
-{
-    int fd;
-    REAL(__openat_2);
-    if ((fd = mountinfo_fd(path, flags)) >= 0)
-        return fd;
-    return real_fn(dirfd, path, flags);
-}
-
-static FILE *mountinfo_file(const char *path, const char *mode)
-{
-    int fd;
-    FILE *f;
-    if (!mode || mode[0] != 'r' || strchr(mode, '+') || !is_own_mountinfo(path))
-        return NULL;
-    fd = rewritten_fd(strchr(mode, 'e') ? O_CLOEXEC : 0);
-    if (fd < 0)
-        return NULL;
-    f = fdopen(fd, "r");
-    if (!f)
-        close(fd);
-    return f;
-}
-
-FILE *fopen(const char *path, const char *mode)
-{
-    static FILE *(*real_fopen)(const char *, const char *) = NULL;
-    FILE *f = mountinfo_file(path, mode);
-    if (f)
-        return f;
-    if (!real_fopen)
-        real_fopen = (FILE * (*)(const char *, const char *)) dlsym(RTLD_NEXT, "fopen");
-    if (!real_fopen) { errno = ENOSYS; return NULL; }
-    return real_fopen(path, mode);
-}
-
-FILE *fopen64(const char *path, const char *mode)
-{
-    static FILE *(*real_fopen64)(const char *, const char *) = NULL;
-    FILE *f = mountinfo_file(path, mode);
-    if (f)
-        return f;
-    if (!real_fopen64)
-        real_fopen64 = (FILE * (*)(const char *, const char *)) dlsym(RTLD_NEXT, "fopen64");
-    if (!real_fopen64) { errno = ENOSYS; return NULL; }
-    return real_fopen64(path, mode);
-}
+OPEN(open)
+OPEN(open64)
 
 /* ---- sizes, type and existence of "X:\" names -------------------------------------------- */
 
-/* Each of these looks a drive's name up as its mount point. */
+/* Each of these looks a drive's name up as its mount point (stat for DriveInfo.IsReady). */
 #define MAPPED(name, type) \
     int name(const char *path, type *buf) \
     { \
@@ -551,6 +448,4 @@ MAPPED(statfs64, struct statfs64)
 MAPPED(statvfs, struct statvfs)
 MAPPED(statvfs64, struct statvfs64)
 MAPPED(stat, struct stat)
-MAPPED(lstat, struct stat)
 MAPPED(stat64, struct stat64)
-MAPPED(lstat64, struct stat64)

@@ -30,18 +30,8 @@ typedef int BOOL;
 typedef uint32_t DWORD;
 typedef uint16_t WCHAR;
 
-#define SE_DACL_PRESENT 0x0004
-
 /* Windows' layouts, as the C# declarations marshal them. */
-typedef struct {
-    uint8_t revision;
-    uint8_t sbz1;
-    uint16_t control;
-    void *owner;
-    void *group;
-    void *sacl;
-    void *dacl;
-} SECURITY_DESCRIPTOR;
+#include "security_descriptor.h"
 
 typedef struct {
     DWORD nLength;
