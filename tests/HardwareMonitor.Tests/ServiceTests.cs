@@ -78,7 +78,8 @@ namespace HardwareMonitor.Tests
                 var cpu = new MonitorItem.MXcpuStatus();
                 // The RAID status is the last reading of a tick.
                 Programs.WaitFor(() => { SharedMemory.GetCpuStatusFromSharedMemory(ref cpu); return cpu.logicCount > 0; }, 60);
-                Programs.WaitFor(() => ReadMapping<int>("Global\\HardwareMonitorRAIDItemCount") == 1);
+                int intelRaidCount = 0;
+                Programs.WaitFor(() => { sharedMemory.GetIntelRaidCountFromSharedMemory(ref intelRaidCount); return intelRaidCount == 1; });
                 Assert.Equal((uint)Environment.ProcessorCount, cpu.logicCount);
                 Assert.Equal(45000, cpu.temperature);
                 Assert.Equal(1100, cpu.coreVoltage);
@@ -113,6 +114,14 @@ namespace HardwareMonitor.Tests
                 SharedMemory.GetSerialPortStatusFromSharedMemory(ref serial);
                 Assert.Equal(0u, serial.eachPortInUse);
                 Assert.Equal("Volume_0000", ReadMapping<MonitorItem.MXraidStatus>("Global\\HardwareMonitorRAIDStatus0").volumeName);
+                Assert.Equal(1, ReadMapping<int>("Global\\HardwareMonitorRAIDItemCount"));
+                Assert.Equal(1, intelRaidCount);
+                MonitorItem.MXRaidDisk[] raidDisks = null;
+                sharedMemory.GetIntelRaidDiskStatusFromSharedMemory(0, ref raidDisks);
+                Assert.Equal(new[] { "0-0-0-0", "0-1-0-0" }, raidDisks.Select(d => d.diskID));
+                Assert.Equal(new[] { "DISK0SERIAL01", "DISK1SERIAL02" }, raidDisks.Select(d => d.serialNumber));
+                Assert.Equal(new[] { 0, 1 }, raidDisks.Select(d => d.drivePort));
+                Assert.All(raidDisks, d => Assert.Equal((int)RAIDStatusLib.RAIDStatusParser.Disk_Status.DS_Normal, d.diskStatus));
 
                 var alertSettings = new ConfigFile.AlertSettings();
                 alertSettings.diskHealthAlertSettings.alertSetting.EnableAlarm = 2;

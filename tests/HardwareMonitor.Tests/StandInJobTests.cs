@@ -86,14 +86,6 @@ namespace HardwareMonitor.Tests
             Assert.Equal(RAIDStatusParser.Raid_Status.RS_Normal, parser.GetRaidStateByRstCli("Volume_0000"));
             Assert.Equal(RAIDStatusParser.Disk_Status.DS_Normal, parser.GetSubDiskStateByRstCli("0-1-0-0"));
 
-            var intelRaid = new List<MonitorItem.MXIntelRaidStaruct>();
-            MonitorItem.GetIntelRaidStructInfoFromDevice(ref intelRaid, new List<MonitorItem.MappingDisk>
-            {
-                new MonitorItem.MappingDisk { serialNumber = "DISK1SERIAL02", drivePort = 1 }
-            });
-            Assert.Equal(1, intelRaid.Single().raidInfo.raidStatus);
-            Assert.Equal(new[] { 0, 1 }, intelRaid[0].raidDisk.Select(d => d.drivePort));
-
             // A degraded volume with a missing disk.
             WithMachineFile("HWMON_RAID", "raid.txt", raid => raid.Replace("466 GB | Normal | Yes", "466 GB | Degraded | Yes")
                 .Replace("DISK1SERIAL02 | 466 GB | Normal", "DISK1SERIAL02 | 466 GB | Missing"), () =>

@@ -71,6 +71,10 @@ namespace HardwareMonitor
         IntPtr[] handleOfRaidStatus;
         private MonitorItem.MXraidStatus[] dataPoorOfRaidStatus;
 
+        IntPtr handleOfIntelRaidCount = IntPtr.Zero;
+        IntPtr[] handleOfIntelRaidDiskCount;
+        IntPtr[,] handleOfIntelRaidDiskStatus;
+
         Win32.SECURITY_ATTRIBUTES securityAttributesOfCpuStatus;
         Win32.SECURITY_ATTRIBUTES securityAttributesOfMemoryStatus;
         Win32.SECURITY_ATTRIBUTES securityAttributesOfMainboardStatus;
@@ -82,6 +86,9 @@ namespace HardwareMonitor
         Win32.SECURITY_ATTRIBUTES securityAttributesOfDiskCount;
         Win32.SECURITY_ATTRIBUTES securityAttributesOfRAIDCount;
         Win32.SECURITY_ATTRIBUTES[] securityAttributesOfRaidStatus;
+        Win32.SECURITY_ATTRIBUTES securityAttributesOfIntelRaidCount;
+        Win32.SECURITY_ATTRIBUTES[] securityAttributesOfIntelRaidDiskCount;
+        Win32.SECURITY_ATTRIBUTES[,] securityAttributesOfIntelRaidDiskStatus;
 
         /// <summary>
         /// Per-slot history kept across ticks for the 16 disk slots: 0 not yet seen, 1 empty since
@@ -704,6 +711,36 @@ namespace HardwareMonitor
                     Marshal.SizeOf(dataPoorOfRaidStatus[0]),
                     ref securityAttributesOfRaidStatus[i]);
             }
+
+            /* Intel RAID volumes and their disks */
+            securityAttributesOfIntelRaidCount = new Win32.SECURITY_ATTRIBUTES();
+            sharedMemory.CreateSharedMemory(ref handleOfIntelRaidCount,
+                "Global\\HardwareMonitorIntelRaidCount",
+                Marshal.SizeOf(dataPoorOfRAIDItemCount),
+                ref securityAttributesOfIntelRaidCount);
+
+            handleOfIntelRaidDiskCount = new IntPtr[26];
+            handleOfIntelRaidDiskStatus = new IntPtr[26, 16];
+            securityAttributesOfIntelRaidDiskCount = new Win32.SECURITY_ATTRIBUTES[26];
+            securityAttributesOfIntelRaidDiskStatus = new Win32.SECURITY_ATTRIBUTES[26, 16];
+
+            for (int i = 0; i < 26; i++)
+            {
+                sharedMemory.CreateSharedMemory(
+                    ref handleOfIntelRaidDiskCount[i],
+                    string.Format("Global\\HardwareMonitorIntelRaidDiskCount_Raid{0}", i),
+                    Marshal.SizeOf(dataPoorOfRAIDItemCount),
+                    ref securityAttributesOfIntelRaidDiskCount[i]);
+
+                for (int j = 0; j < 16; j++)
+                {
+                    sharedMemory.CreateSharedMemory(
+                        ref handleOfIntelRaidDiskStatus[i, j],
+                        string.Format("Global\\HardwareMonitorIntelRaidDiskStatus_Raid{0}_Disk{1}", i, j),
+                        Marshal.SizeOf(typeof(MonitorItem.MXRaidDisk)),
+                        ref securityAttributesOfIntelRaidDiskStatus[i, j]);
+                }
+            }
         }
 
         /// <summary>
@@ -737,6 +774,18 @@ namespace HardwareMonitor
 
             for (int i = 0; i < dataPoorOfRAIDItemCount; i++)
                 sharedMemory.CloseSharedMemory(handleOfRaidStatus[i], securityAttributesOfRaidStatus[i]);
+
+            sharedMemory.CloseSharedMemory(handleOfIntelRaidCount, securityAttributesOfIntelRaidCount);
+
+            for (int i = 0; i < 26; i++)
+            {
+                sharedMemory.CloseSharedMemory(handleOfIntelRaidDiskCount[i], securityAttributesOfIntelRaidDiskCount[i]);
+
+                for (int j = 0; j < 16; j++)
+                {
+                    sharedMemory.CloseSharedMemory(handleOfIntelRaidDiskStatus[i, j], securityAttributesOfIntelRaidDiskStatus[i, j]);
+                }
+            }
         }
 
         /// <summary>
@@ -975,6 +1024,35 @@ namespace HardwareMonitor
                 sharedMemory.UpdateSharedMemory(
                    handleOfRaidStatus[i],
                    dataPoorOfRaidStatus[i]);
+            }
+
+            // The Intel RAID disks take their drive ports from the present disks that
+            // UpdateDiskStatus published, matched by serial number.
+            List<MonitorItem.MappingDisk> mappingDisk = new List<MonitorItem.MappingDisk>();
+            foreach (var diskInfo in dataPoorOfDiskStatus.diskInfo.Where(diskInfo => diskInfo.isDiskExist))
+            {
+                mappingDisk.Add(new MonitorItem.MappingDisk { serialNumber = diskInfo.serialNumber, drivePort = (int)diskInfo.drivePort });
+            }
+
+            List<MonitorItem.MXIntelRaidStaruct> intelRaidArray = new List<MonitorItem.MXIntelRaidStaruct>();
+            MonitorItem.GetIntelRaidStructInfoFromDevice(ref intelRaidArray, mappingDisk);
+
+            sharedMemory.UpdateSharedMemory(
+                    handleOfIntelRaidCount,
+                    intelRaidArray.Count());
+
+            for (int i = 0; i < intelRaidArray.Count(); i++)
+            {
+                sharedMemory.UpdateSharedMemory(
+                    handleOfIntelRaidDiskCount[i],
+                    intelRaidArray[i].raidDisk.Count());
+
+                for (int j = 0; j < intelRaidArray[i].raidDisk.Count(); j++)
+                {
+                    sharedMemory.UpdateSharedMemory(
+                        handleOfIntelRaidDiskStatus[i, j],
+                        intelRaidArray[i].raidDisk[j]);
+                }
             }
         }
 
