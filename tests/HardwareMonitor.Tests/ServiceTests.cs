@@ -76,7 +76,7 @@ namespace HardwareMonitor.Tests
             try
             {
                 var cpu = new MonitorItem.MXcpuStatus();
-                // The RAID status is the last reading of a tick.
+                // The Intel RAID volumes are the last reading of a tick.
                 Programs.WaitFor(() => { SharedMemory.GetCpuStatusFromSharedMemory(ref cpu); return cpu.logicCount > 0; }, 60);
                 int intelRaidCount = 0;
                 Programs.WaitFor(() => { sharedMemory.GetIntelRaidCountFromSharedMemory(ref intelRaidCount); return intelRaidCount == 1; });
