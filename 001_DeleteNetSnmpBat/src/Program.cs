@@ -7,11 +7,14 @@ namespace DeleteNetSnmpBat
         static void Main(string[] args)
         {
             Console.WriteLine("Delete File");
-            DeleteFile("C:\\usr\\registeragent.bat");
-            DeleteFile("C:\\usr\\unregisteragent.bat");
+            // An installed file is deleted only when its new copy is there to take its place, so a
+            // second run keeps the files that the first one moved in.
+            if (System.IO.File.Exists("C:\\usr\\bin\\registeragent.bat")) DeleteFile("C:\\usr\\registeragent.bat");
+            if (System.IO.File.Exists("C:\\usr\\bin\\unregisteragent.bat")) DeleteFile("C:\\usr\\unregisteragent.bat");
 
             // File.Move throws when the destination already exists, so the deletes must run first;
-            // a failed delete leaves the old file and makes this move throw.
+            // a failed delete leaves the old file and makes this move throw, as does a missing new
+            // copy.
             MoveFile("registeragent.bat");
             MoveFile("unregisteragent.bat");
         }

@@ -14,11 +14,15 @@ namespace Selmeria.SystemManagement
             {
                 return;
             }
-            ManagementObjectSearcher wmiSearch = new ManagementObjectSearcher("SELECT * FROM " + wmiClass);
-            foreach (ManagementObject mgrOS in wmiSearch.Get())
+            using (ManagementObjectSearcher wmiSearch = new ManagementObjectSearcher("SELECT * FROM " + wmiClass))
+            using (ManagementObjectCollection wmiResults = wmiSearch.Get())
             {
-                // Appends one entry per instance, after any existing ones.
-                wmiValue.Add(mgrOS[wmiProperty].ToString());
+                foreach (ManagementObject mgrOS in wmiResults)
+                {
+                    // Appends one entry per instance, after any existing ones; a null value
+                    // appends an empty string.
+                    wmiValue.Add(System.Convert.ToString(mgrOS[wmiProperty]));
+                }
             }
         }
     }

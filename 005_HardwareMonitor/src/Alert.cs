@@ -122,14 +122,14 @@ namespace HardwareMonitor
 
         /// <summary>
         /// This switches the relay through the native SetRelayOutput and passes relayOutput through
-        /// unchanged.
+        /// unchanged. It returns whether the relay was switched.
         /// </summary>
         public static bool SendAlert(StringBuilder deviceName, int relayOutput)
         {
             bool ret = true;
 
             Console.WriteLine("SendAlert: relayOutput = {0}", relayOutput);
-            SetRelayOutput(deviceName, relayOutput);
+            ret = SetRelayOutput(deviceName, relayOutput);
             return ret;
         }
 
@@ -472,10 +472,10 @@ namespace HardwareMonitor
             // Prepare available alert option
             alertSetting.availableAlertOption.enableAlert = 1;
             // Mainboard power copies only the alarm, relay and log flags. Unit, name, thresholds
-            // and enablePeriodAlert remain empty or zero as set by new.
+            // and enablePeriodAlert remain empty or zero as set by new, so no period is offered.
             alertSetting.availableAlertOption.enableMinAlert = 0;
             alertSetting.availableAlertOption.enableMaxAlert = 0;
-            alertSetting.availableAlertOption.enablePeriodAlert = 1;
+            alertSetting.availableAlertOption.enablePeriodAlert = 0;
             alertSetting.availableAlertOption.enableRelayOutput = 1;
 
             // Prepare alert threshold setting

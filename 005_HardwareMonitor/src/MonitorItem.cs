@@ -382,12 +382,12 @@ namespace HardwareMonitor
                 {
                     // Each core's percentage is cut to a whole number and packed into its own
                     // byte: core n goes into bits 8n to 8n+7. Cores 0 to 3 go into this field and
-                    // cores 4 to 7 into the second one. For example, core0 = 10 and core1 = 20
-                    // give 10 + (20 << 8) = 5130. A byte is enough because a percentage is at most
-                    // 100.
+                    // cores 4 to 7 into the second one; later cores have no byte. For example,
+                    // core0 = 10 and core1 = 20 give 10 + (20 << 8) = 5130. A byte is enough
+                    // because a percentage is at most 100.
                     cpuStatus.eachCoreUsageInPercentage += (uint)cpuCounterList[iteratorLogicCountt].NextValue() << 8 * iteratorLogicCountt;
                 }
-                else
+                else if (iteratorLogicCountt < 8)
                 {
                     cpuStatus.eachCoreUsageInPercentage2 += (uint)cpuCounterList[iteratorLogicCountt].NextValue() << 8 * (iteratorLogicCountt - 4);
                 }
@@ -582,12 +582,17 @@ namespace HardwareMonitor
             foreach (DriveInfo drive in Drives.Where(drive => drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable))
             {
                 diskStatus.partitionStatus[partitionCnt].drive = drive.Name;
-                // AvailableFreeSpace takes the current user's disk quota into account, so it can
-                // be less than the drive's free space.
-                diskStatus.partitionStatus[partitionCnt].availableSizeInMegaBytes = (uint)(drive.AvailableFreeSpace / 1024 / 1024);
-                diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes = (uint)(drive.TotalSize / 1024 / 1024);
-                // For example, a total of 100000 MB with 25000 MB available gives 75.
-                diskStatus.partitionStatus[partitionCnt].totalUsageInPercentage = (uint)((((float)(diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes - diskStatus.partitionStatus[partitionCnt].availableSizeInMegaBytes) / diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes) * 100));
+                // A drive that is not ready, such as a card reader without a card, has no sizes
+                // to read and keeps zeros.
+                if (drive.IsReady)
+                {
+                    // AvailableFreeSpace takes the current user's disk quota into account, so it can
+                    // be less than the drive's free space.
+                    diskStatus.partitionStatus[partitionCnt].availableSizeInMegaBytes = (uint)(drive.AvailableFreeSpace / 1024 / 1024);
+                    diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes = (uint)(drive.TotalSize / 1024 / 1024);
+                    // For example, a total of 100000 MB with 25000 MB available gives 75.
+                    diskStatus.partitionStatus[partitionCnt].totalUsageInPercentage = (uint)((((float)(diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes - diskStatus.partitionStatus[partitionCnt].availableSizeInMegaBytes) / diskStatus.partitionStatus[partitionCnt].totalSizeInMegaBytes) * 100));
+                }
                 ++partitionCnt;
             }//end of foreach
         }//end of GetPartitionStatusFromDevice
@@ -604,17 +609,25 @@ namespace HardwareMonitor
             }
 
             // The rescan, both counts and every per-port read all happen under one hold of the
-            // mutex. Another caller's scan cannot run between them.
-            GetTotalDiskInfo();
-            diskItemCount.physicalPortCount = GetTotalPortCount();
-            diskItemCount.physicalDiskCount = GetTotalDiskCount();
-
-            //Actually, count of port and disk are the same in the most of device!!!
-            for (int itDiskCount = 0; itDiskCount < diskItemCount.physicalPortCount; ++itDiskCount)
+            // mutex. Another caller's scan cannot run between them, and a failing one still
+            // releases it.
+            try
             {
-                PassDiskInfoByDiskIndex(itDiskCount, ref diskStatus.diskInfo[itDiskCount]);
+                GetTotalDiskInfo();
+                diskItemCount.physicalPortCount = GetTotalPortCount();
+                diskItemCount.physicalDiskCount = GetTotalDiskCount();
+
+                //Actually, count of port and disk are the same in the most of device!!!
+                for (int itDiskCount = 0; itDiskCount < diskItemCount.physicalPortCount; ++itDiskCount)
+                {
+                    PassDiskInfoByDiskIndex(itDiskCount, ref diskStatus.diskInfo[itDiskCount]);
+                }
             }
-            m.ReleaseMutex();
+            finally
+            {
+                m.ReleaseMutex();
+                m.Dispose();
+            }
         }
 
         //Get total size of drive
@@ -795,14 +808,13 @@ namespace HardwareMonitor
                     if (g_hDev.ToInt64() == INVALID_HANDLE_VALUE)
                     {
                         Console.WriteLine("Unable to open port");
+                        // Bit n stands for the n-th port found, in numeric order, not for COMn. If
+                        // only COM1 and COM3 exist, bit 0 is COM1 and bit 1 is COM3. A bit is set
+                        // when the port cannot be opened because another program holds it.
+                        portUsage |= 1u << itComCount;
                     }
                     else
                     {
-                        // Bit n stands for the n-th port found, in numeric order, not for COMn. If
-                        // only COM1 and COM3 exist, bit 0 is COM1 and bit 1 is COM3. A bit is set
-                        // only when CreateFile with read access returned a valid handle.
-                        portUsage |= 1u << itComCount;
-
                         CloseHandle(g_hDev);
                     }//end of inner if
                 }

@@ -22,18 +22,9 @@ namespace HardwareMonitor {
             // A handle to file mapping object.
             IntPtr hFileMap = IntPtr.Zero;
 
-            // Win32 SECURITY_DESCRIPTOR structure.    
-            Win32.SECURITY_DESCRIPTOR securityDescStructure = new Win32.SECURITY_DESCRIPTOR();
-
-            // Contract to create and initialize structure before PInvoke.
-            securityDesc = Marshal.AllocHGlobal(Marshal.SizeOf(securityDescStructure));
-            Marshal.StructureToPtr(securityDescStructure, securityDesc, true);
-
-            // Create a security descriptor. (Make it accessible by everyone.)
-            Win32.InitializeSecurityDescriptor(securityDesc, Win32.SECURITY_DESCRIPTOR_REVISION);
-
-            // Add a NULL disctionary ACL to the security descriptor.
-            Win32.SetSecurityDescriptorDacl(securityDesc, true, (IntPtr)0, false);
+            // Create a security descriptor. (SYSTEM and administrators may write, everyone may read.)
+            Win32.ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;;GA;;;SY)(A;;GA;;;BA)(A;;GR;;;WD)",
+                Win32.SDDL_REVISION_1, out securityDesc, IntPtr.Zero);
 
             // Initialize and set the contents of  the SECURITY_ATTRIBUTES structure.
             securityAttributes.nLength = Marshal.SizeOf(securityAttributes);
@@ -499,6 +490,7 @@ namespace HardwareMonitor {
             if (securityAttributes.lpSecurityDescriptor != IntPtr.Zero) {
                 Win32.LocalFree(securityAttributes.lpSecurityDescriptor);
             }
+            CloseHandle(hFile);
         }
 
         public static void GetCpuStatusFromSharedMemory(ref MonitorItem.MXcpuStatus cpuStatus) {
@@ -513,10 +505,15 @@ namespace HardwareMonitor {
 
             //// Get the size of the structure.
             int nSize = Marshal.SizeOf(cpuStatus);
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorCpuStatus");
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
-            cpuStatus = (MonitorItem.MXcpuStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXcpuStatus));
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorCpuStatus");
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
+            // Without the service's mapping there is nothing to read, and the value is kept; the
+            // same holds in every reader below.
+            if (lpBaseAddress != IntPtr.Zero) {
+                cpuStatus = (MonitorItem.MXcpuStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXcpuStatus));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
                 Marshal.FreeHGlobal(hMap);
@@ -535,10 +532,13 @@ namespace HardwareMonitor {
 
             // Get the size of the structure.
             int nSize = Marshal.SizeOf(memoryStatus);
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorMemoryStatus");
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
-            memoryStatus = (MonitorItem.MXMemoryStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXMemoryStatus));
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorMemoryStatus");
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
+            if (lpBaseAddress != IntPtr.Zero) {
+                memoryStatus = (MonitorItem.MXMemoryStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXMemoryStatus));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
                 Marshal.FreeHGlobal(hMap);
@@ -557,10 +557,13 @@ namespace HardwareMonitor {
 
             //// Get the size of the structure.
             int nSize = Marshal.SizeOf(mainboardStatus);
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorMainboardStatus");
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
-            mainboardStatus = (MonitorItem.MXMainboardStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXMainboardStatus));
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorMainboardStatus");
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
+            if (lpBaseAddress != IntPtr.Zero) {
+                mainboardStatus = (MonitorItem.MXMainboardStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXMainboardStatus));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
                 Marshal.FreeHGlobal(hMap);
@@ -580,13 +583,16 @@ namespace HardwareMonitor {
 
             // Open unmanaged memory tp get data in shared memory.
             for (int i = 0; i < 26; i++) {
-                hMap[i] = Win32.OpenFileMapping(31, false, string.Format("Global\\HardwareMonitorPartitionStatus{0}", i));
-                pMap[i] = Win32.MapViewOfFile(hMap[i], 31, 0, 0, nSize);
+                hMap[i] = Win32.OpenFileMapping(Win32.FileMapRead, false, string.Format("Global\\HardwareMonitorPartitionStatus{0}", i));
+                pMap[i] = Win32.MapViewOfFile(hMap[i], Win32.FileMapRead, 0, 0, nSize);
 
-                diskStatus.partitionStatus[i] = (MonitorItem.MXPartitionStatus)
-                       Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXPartitionStatus));
+                if (pMap[i] != IntPtr.Zero) {
+                    diskStatus.partitionStatus[i] = (MonitorItem.MXPartitionStatus)
+                           Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXPartitionStatus));
 
-                Win32.UnmapViewOfFile(pMap[i]);
+                    Win32.UnmapViewOfFile(pMap[i]);
+                }
+                CloseHandle(hMap[i]);
             }
 
             // Release the unmanaged memory that is requested from the operation system. 
@@ -608,12 +614,15 @@ namespace HardwareMonitor {
 
             // Open unmanaged memory tp get data in shared memory.
             for (int i = 0; i < 16; i++) {
-                hMap[i] = Win32.OpenFileMapping(31, false, string.Format("Global\\HardwareMonitorDiskInfo{0}", i));
-                pMap[i] = Win32.MapViewOfFile(hMap[i], 31, 0, 0, nSize);
+                hMap[i] = Win32.OpenFileMapping(Win32.FileMapRead, false, string.Format("Global\\HardwareMonitorDiskInfo{0}", i));
+                pMap[i] = Win32.MapViewOfFile(hMap[i], Win32.FileMapRead, 0, 0, nSize);
 
-                diskStatus.diskInfo[i] = (MonitorItem.MXDiskInfo)Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXDiskInfo));
+                if (pMap[i] != IntPtr.Zero) {
+                    diskStatus.diskInfo[i] = (MonitorItem.MXDiskInfo)Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXDiskInfo));
 
-                Win32.UnmapViewOfFile(pMap[i]);
+                    Win32.UnmapViewOfFile(pMap[i]);
+                }
+                CloseHandle(hMap[i]);
             }
 
             // Release the unmanaged memory that is requested from the operation system. 
@@ -635,14 +644,16 @@ namespace HardwareMonitor {
             //// Get the size of the structure.
             int nSize = Marshal.SizeOf(diskItemCount);
 
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorDiskItemCount");
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorDiskItemCount");
 
             // Use file map view to get the shared memory.
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
 
-            diskItemCount = (MonitorItem.MXDiskItemCount)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXDiskItemCount));
-
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            if (lpBaseAddress != IntPtr.Zero) {
+                diskItemCount = (MonitorItem.MXDiskItemCount)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXDiskItemCount));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
 
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
@@ -671,15 +682,18 @@ namespace HardwareMonitor {
             for (int i = 0; i < networkCount; i++) {
                 int nSize = Marshal.SizeOf(lanPortStatusItem);
 
-                hMap[i] = Win32.OpenFileMapping(31, false, string.Format("Global\\HardwareMonitorNetworkStatus{0}", i));
-                pMap[i] = Win32.MapViewOfFile(hMap[i], 31, 0, 0, nSize);
+                hMap[i] = Win32.OpenFileMapping(Win32.FileMapRead, false, string.Format("Global\\HardwareMonitorNetworkStatus{0}", i));
+                pMap[i] = Win32.MapViewOfFile(hMap[i], Win32.FileMapRead, 0, 0, nSize);
 
-                lanPortStatusItem = (MonitorItem.MXNetworkItemStatus)
-                    Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXNetworkItemStatus));
+                if (pMap[i] != IntPtr.Zero) {
+                    lanPortStatusItem = (MonitorItem.MXNetworkItemStatus)
+                        Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXNetworkItemStatus));
 
-                networkStatus.lanPortStatus.Add(lanPortStatusItem);
+                    networkStatus.lanPortStatus.Add(lanPortStatusItem);
 
-                Win32.UnmapViewOfFile(pMap[i]);
+                    Win32.UnmapViewOfFile(pMap[i]);
+                }
+                CloseHandle(hMap[i]);
             }
             // Release the unmanaged memory that is requested from the operation system. 
             if (lpMap != IntPtr.Zero) {
@@ -699,14 +713,16 @@ namespace HardwareMonitor {
             //// Get the size of the structure.
             int nSize = Marshal.SizeOf(networkCount);
 
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorNetworkCount");
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorNetworkCount");
 
             // Use file map view to get the shared memory.
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
 
-            networkCount = (Int32)Marshal.PtrToStructure(lpBaseAddress, typeof(System.Int32));
-
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            if (lpBaseAddress != IntPtr.Zero) {
+                networkCount = (Int32)Marshal.PtrToStructure(lpBaseAddress, typeof(System.Int32));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
 
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
@@ -726,14 +742,16 @@ namespace HardwareMonitor {
             //// Get the size of the structure.
             int nSize = Marshal.SizeOf(serialPortStatus);
 
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorSerialStatus");
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorSerialStatus");
 
             // Use file map view to get the shared memory.
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
 
-            serialPortStatus = (MonitorItem.MXSerialStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXSerialStatus));
-
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            if (lpBaseAddress != IntPtr.Zero) {
+                serialPortStatus = (MonitorItem.MXSerialStatus)Marshal.PtrToStructure(lpBaseAddress, typeof(MonitorItem.MXSerialStatus));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
 
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
@@ -753,14 +771,16 @@ namespace HardwareMonitor {
             // Get the size of the structure.
             int nSize = Marshal.SizeOf(intelRaidCount);
 
-            hFile = Win32.OpenFileMapping(31, false, "Global\\HardwareMonitorIntelRaidCount");
+            hFile = Win32.OpenFileMapping(Win32.FileMapRead, false, "Global\\HardwareMonitorIntelRaidCount");
 
             // Use file map view to get the shared memory.
-            lpBaseAddress = Win32.MapViewOfFile(hFile, 31, 0, 0, nSize);
+            lpBaseAddress = Win32.MapViewOfFile(hFile, Win32.FileMapRead, 0, 0, nSize);
 
-            intelRaidCount = (Int32)Marshal.PtrToStructure(lpBaseAddress, typeof(System.Int32));
-
-            Win32.UnmapViewOfFile(lpBaseAddress);
+            if (lpBaseAddress != IntPtr.Zero) {
+                intelRaidCount = (Int32)Marshal.PtrToStructure(lpBaseAddress, typeof(System.Int32));
+                Win32.UnmapViewOfFile(lpBaseAddress);
+            }
+            CloseHandle(hFile);
 
             // Release the unmanaged memory that is requested from the operation system. 
             if (hMap != IntPtr.Zero) {
@@ -785,12 +805,15 @@ namespace HardwareMonitor {
             for (int i = 0; i < intelRaidCount; i++) {
                 int nSize = Marshal.SizeOf(raidDiskCount[0]);
 
-                hMap[i] = Win32.OpenFileMapping(31, false, string.Format("Global\\HardwareMonitorIntelRaidDiskCount_Raid{0}", i));
-                pMap[i] = Win32.MapViewOfFile(hMap[i], 31, 0, 0, nSize);
+                hMap[i] = Win32.OpenFileMapping(Win32.FileMapRead, false, string.Format("Global\\HardwareMonitorIntelRaidDiskCount_Raid{0}", i));
+                pMap[i] = Win32.MapViewOfFile(hMap[i], Win32.FileMapRead, 0, 0, nSize);
 
-                raidDiskCount[i] = (Int32)Marshal.PtrToStructure(pMap[i], typeof(System.Int32));
+                if (pMap[i] != IntPtr.Zero) {
+                    raidDiskCount[i] = (Int32)Marshal.PtrToStructure(pMap[i], typeof(System.Int32));
 
-                Win32.UnmapViewOfFile(pMap[i]);
+                    Win32.UnmapViewOfFile(pMap[i]);
+                }
+                CloseHandle(hMap[i]);
             }
 
             // Release the unmanaged memory that is requested from the operation system. 
@@ -814,12 +837,15 @@ namespace HardwareMonitor {
 
             for (int i = 0; i < raidDiskCount[raidIndex]; i++) {
                 int nSize = Marshal.SizeOf(raidDisk[0]);
-                hMap[i] = Win32.OpenFileMapping(31, false, string.Format("Global\\HardwareMonitorIntelRaidDiskStatus_Raid{0}_Disk{1}", raidIndex, i));
-                pMap[i] = Win32.MapViewOfFile(hMap[i], 31, 0, 0, nSize);
+                hMap[i] = Win32.OpenFileMapping(Win32.FileMapRead, false, string.Format("Global\\HardwareMonitorIntelRaidDiskStatus_Raid{0}_Disk{1}", raidIndex, i));
+                pMap[i] = Win32.MapViewOfFile(hMap[i], Win32.FileMapRead, 0, 0, nSize);
 
-                raidDisk[i] = (MonitorItem.MXRaidDisk)Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXRaidDisk));
+                if (pMap[i] != IntPtr.Zero) {
+                    raidDisk[i] = (MonitorItem.MXRaidDisk)Marshal.PtrToStructure(pMap[i], typeof(MonitorItem.MXRaidDisk));
 
-                Win32.UnmapViewOfFile(pMap[i]);
+                    Win32.UnmapViewOfFile(pMap[i]);
+                }
+                CloseHandle(hMap[i]);
             }
 
             // Release the unmanaged memory that is requested from the operation system. 

@@ -23,7 +23,14 @@ namespace HardwareMonitor {
 
             try 
             {
-                Process.Start(startInfo);
+                // The redirected output is read to the end, so the program never waits on a full
+                // pipe, and returned.
+                using (Process exeProcess = Process.Start(startInfo))
+                {
+                    string result = exeProcess.StandardOutput.ReadToEnd();
+                    exeProcess.WaitForExit();
+                    return result;
+                }
             } 
             catch 
             {  
@@ -51,7 +58,7 @@ namespace HardwareMonitor {
                 
                 try
                 {
-                    Process.Start(startInfo);
+                    Process.Start(startInfo)?.Dispose();
                 }
                 catch
                 {

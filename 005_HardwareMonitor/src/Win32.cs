@@ -4,13 +4,14 @@ using System.Runtime.InteropServices;
 namespace HardwareMonitor
 {
     /// <summary>
-    /// Win32 calls behind the named shared memory: a file mapping backed by the paging file, open
-    /// to every user through a security descriptor with a null DACL.
+    /// Win32 calls behind the named shared memory: a file mapping backed by the paging file, that
+    /// SYSTEM and administrators may write and every user may read.
     /// </summary>
     public class Win32
     {
-        public const uint SECURITY_DESCRIPTOR_REVISION = 1;
+        public const uint SDDL_REVISION_1 = 1;
         public const uint PageReadWrite = 0x04;
+        public const uint FileMapRead = 0x04;
 
         [StructLayout(LayoutKind.Sequential)]
         public struct SECURITY_ATTRIBUTES
@@ -20,23 +21,9 @@ namespace HardwareMonitor
             public bool bInheritHandle;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        public struct SECURITY_DESCRIPTOR
-        {
-            public byte revision;
-            public byte size;
-            public short control;
-            public IntPtr owner;
-            public IntPtr group;
-            public IntPtr sacl;
-            public IntPtr dacl;
-        }
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool InitializeSecurityDescriptor(IntPtr pSecurityDescriptor, uint dwRevision);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool SetSecurityDescriptorDacl(IntPtr pSecurityDescriptor, bool bDaclPresent, IntPtr pDacl, bool bDaclDefaulted);
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern bool ConvertStringSecurityDescriptorToSecurityDescriptor(string StringSecurityDescriptor,
+            uint StringSDRevision, out IntPtr SecurityDescriptor, IntPtr SecurityDescriptorSize);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern IntPtr CreateFileMapping(uint hFile, ref SECURITY_ATTRIBUTES lpAttributes, uint flProtect,

@@ -2,12 +2,12 @@
  * Stand-in for Windows' kernel32.dll: the calls the hardware monitor makes.
  *
  *  - Named file mappings backed by the paging file (hFile 0xFFFFFFFF), over POSIX shared memory:
- *    CreateFileMapping, OpenFileMapping, MapViewOfFile, UnmapViewOfFile. The name
+ *    CreateFileMapping, OpenFileMapping, MapViewOfFile, UnmapViewOfFile and CloseHandle. The name
  *    "Global\HardwareMonitorCpuStatus" is the shm object "/Global.HardwareMonitorCpuStatus"
- *    ('\' and '/' turn into '.'). An object this process created is removed when the process
- *    exits, as Windows drops a mapping with its last handle. A security descriptor with a present
- *    null DACL (advapi32's stand-in) opens the object to every user.
- *  - RtlMoveMemory, and LocalFree for what Marshal.AllocHGlobal gave (malloc under Mono).
+ *    ('\' and '/' turn into '.'). An object is removed when the handle that created it is closed,
+ *    or its process exits. What the security descriptor's DACL (advapi32's stand-in) lets
+ *    Everyone do, read or write, other users may do with the object.
+ *  - RtlMoveMemory, and LocalFree for what advapi32's stand-in allocated (malloc).
  *  - GlobalMemoryStatusEx from /proc/meminfo.
  *  - GetPrivateProfileString and WritePrivateProfileString on plain-text INI files.
  *
@@ -111,10 +111,9 @@ static DWORD to_utf16(const char *s, size_t n, WCHAR *out, DWORD size)
 
 /* ---- file mappings ----------------------------------------------------------------------- */
 
-/* One handle an object, kept for the process's life: the readers open one on every read. */
+/* One handle a CreateFileMapping or OpenFileMapping call, until CloseHandle. */
 typedef struct mapping {
     int fd;
-    ino_t ino;
     char *name;
     int created;
     struct mapping *next;
@@ -150,40 +149,65 @@ static char *shm_name(const WCHAR *name)
     return out;
 }
 
-/* The handle of the object open on fd, this process's earlier one when it has one. */
-static mapping *handle_for(int fd, char *name, int created)
+static mapping *new_handle(int fd, char *name, int created)
 {
     static int registered;
-    struct stat st;
-    mapping *m;
-    fstat(fd, &st);
+    mapping *m = calloc(1, sizeof *m);
+    m->fd = fd;
+    m->name = name;
+    m->created = created;
     pthread_mutex_lock(&lock);
-    for (m = mappings; m && m->ino != st.st_ino; m = m->next)
-        ;
-    if (m) {
-        close(fd);
-        free(name);
-    } else {
-        m = calloc(1, sizeof *m);
-        m->fd = fd;
-        m->ino = st.st_ino;
-        m->name = name;
-        m->created = created;
-        m->next = mappings;
-        mappings = m;
-        if (created && !registered)
-            registered = !atexit(remove_created);
-    }
+    m->next = mappings;
+    mappings = m;
+    if (created && !registered)
+        registered = !atexit(remove_created);
     pthread_mutex_unlock(&lock);
     return m;
+}
+
+/* The open handle h, unlinked from the list when take is set; NULL when h is none. Under lock. */
+static mapping *find_handle(void *h, int take)
+{
+    mapping **pp, *m;
+    for (pp = &mappings; *pp && *pp != h; pp = &(*pp)->next)
+        ;
+    m = *pp;
+    if (m && take)
+        *pp = m->next;
+    return m;
+}
+
+/* What the descriptor's DACL lets Everyone (S-1-1-0) do, as the permissions of other users. */
+static mode_t others_mode(const SECURITY_DESCRIPTOR *sd)
+{
+    static const uint8_t world[6] = { 0, 0, 0, 0, 0, 1 };
+    const uint8_t *at;
+    mode_t mode = 0;
+    int i;
+    if (!sd || (sd->control & (SE_DACL_PRESENT | SE_SELF_RELATIVE)) != (SE_DACL_PRESENT | SE_SELF_RELATIVE) || !sd->dacl)
+        return 0;
+    at = (const uint8_t *)sd + sd->dacl + sizeof(ACL);
+    for (i = 0; i < ((const ACL *)((const uint8_t *)sd + sd->dacl))->ace_count; i++, at += ((const ACE *)at)->size) {
+        const ACE *ace = (const ACE *)at;
+        const SID *sid = (const SID *)(ace + 1);
+        uint32_t sub;
+        memcpy(&sub, sid + 1, sizeof sub);
+        if (ace->type != ACCESS_ALLOWED_ACE_TYPE || sid->sub_authority_count != 1 ||
+            memcmp(sid->authority, world, sizeof world) != 0 || sub != 0)
+            continue;
+        if (ace->mask & (GENERIC_ALL | GENERIC_READ | FILE_MAP_READ))
+            mode |= 0044;
+        if (ace->mask & (GENERIC_ALL | GENERIC_WRITE | FILE_MAP_WRITE))
+            mode |= 0022;
+    }
+    return mode;
 }
 
 void *CreateFileMapping(DWORD hFile, SECURITY_ATTRIBUTES *attrs, DWORD flProtect, DWORD sizeHigh,
                         int32_t sizeLow, const WCHAR *name)
 {
     off_t size = (off_t)((uint64_t)sizeHigh << 32 | (uint32_t)sizeLow);
-    SECURITY_DESCRIPTOR *sd = attrs ? attrs->lpSecurityDescriptor : NULL;
-    mode_t mode = sd && (sd->control & SE_DACL_PRESENT) && !sd->dacl ? 0666 : 0600;
+    mode_t mode = 0600 | others_mode(attrs ? attrs->lpSecurityDescriptor : NULL);
     char *sname;
     struct stat st;
     int fd, created = 1;
@@ -205,46 +229,47 @@ void *CreateFileMapping(DWORD hFile, SECURITY_ATTRIBUTES *attrs, DWORD flProtect
         free(sname);
         return NULL;
     }
-    return handle_for(fd, sname, created);
+    return new_handle(fd, sname, created);
 }
 
+/* FILE_MAP_READ alone opens the object read-only, as a user the DACL lets only read may. */
 void *OpenFileMapping(DWORD access, BOOL inherit, const WCHAR *name)
 {
     char *sname = shm_name(name);
-    int fd = shm_open(sname, O_RDWR, 0);
-    (void)access;
+    int fd = shm_open(sname, access & FILE_MAP_WRITE ? O_RDWR : O_RDONLY, 0);
     (void)inherit;
     if (fd < 0) {
         free(sname);
         return NULL;
     }
-    return handle_for(fd, sname, 0);
+    return new_handle(fd, sname, 0);
 }
 
 void *MapViewOfFile(void *handle, DWORD access, DWORD offHigh, DWORD offLow, int32_t bytes)
 {
-    mapping *m = handle;
+    mapping *m;
     struct stat st;
     view *v;
-    void *addr;
+    void *addr = MAP_FAILED;
     off_t off = (off_t)((uint64_t)offHigh << 32 | offLow);
     size_t len = (size_t)(uint32_t)bytes;
-    (void)access;
-    if (!m || fstat(m->fd, &st) != 0)
-        return NULL;
-    if (len == 0)
-        len = (size_t)(st.st_size - off);
-    addr = mmap(NULL, len, PROT_READ | PROT_WRITE, MAP_SHARED, m->fd, off);
-    if (addr == MAP_FAILED)
-        return NULL;
-    v = malloc(sizeof *v);
-    v->addr = addr;
-    v->len = len;
     pthread_mutex_lock(&lock);
-    v->next = views;
-    views = v;
+    m = find_handle(handle, 0);
+    if (m && fstat(m->fd, &st) == 0) {
+        if (len == 0)
+            len = (size_t)(st.st_size - off);
+        addr = mmap(NULL, len, access & FILE_MAP_WRITE ? PROT_READ | PROT_WRITE : PROT_READ, MAP_SHARED,
+                    m->fd, off);
+    }
+    if (addr != MAP_FAILED) {
+        v = malloc(sizeof *v);
+        v->addr = addr;
+        v->len = len;
+        v->next = views;
+        views = v;
+    }
     pthread_mutex_unlock(&lock);
-    return addr;
+    return addr == MAP_FAILED ? NULL : addr;
 }
 
 BOOL UnmapViewOfFile(void *addr)
@@ -262,6 +287,26 @@ BOOL UnmapViewOfFile(void *addr)
         return 0;
     munmap(v->addr, v->len);
     free(v);
+    return 1;
+}
+
+/*
+ * Closes a mapping handle; views stay valid. Windows drops the object with its last handle;
+ * here the creator's close removes the name, and readers' open descriptors keep the memory.
+ */
+BOOL CloseHandle(void *handle)
+{
+    mapping *m;
+    pthread_mutex_lock(&lock);
+    m = find_handle(handle, 1);
+    pthread_mutex_unlock(&lock);
+    if (!m)
+        return 0;
+    close(m->fd);
+    if (m->created)
+        shm_unlink(m->name);
+    free(m->name);
+    free(m);
     return 1;
 }
 

@@ -114,6 +114,25 @@ namespace HardwareMonitor.Tests
         }
 
         [Fact]
+        public void TheSharedRelayStopsOnlyWhenTheLastAlertClears()
+        {
+            UseAlertOutputType(1);
+            var controller = new ValueCheckerController();
+            controller.AddTriggerAlert(new DisconnectionChecker { _triggerAlert = Setting(Alert.HardwareMonitorItem.NetworkConnection, "eth0") });
+            controller.AddTriggerAlert(new DiskHealthChecker { _triggerAlert = Setting(Alert.HardwareMonitorItem.DiskHealth, "DISK0SERIAL01") });
+            controller.UpdateMonitorValue(0, 0);
+            controller.UpdateMonitorValue(1, 2);
+            controller.CheckValue();
+            // The network comes back while the disk is still in error.
+            controller.UpdateMonitorValue(0, 1);
+            controller.CheckValue();
+            Assert.Equal(new[] { "BOARD1234 1", "BOARD1234 1" }, Relay());
+            controller.UpdateMonitorValue(1, 0);
+            controller.CheckValue();
+            Assert.Equal(new[] { "BOARD1234 1", "BOARD1234 1", "BOARD1234 0" }, Relay());
+        }
+
+        [Fact]
         public void StartAndStopRunTheCustomProgramOrSwitchTheRemoteRelay()
         {
             string iniPath = Path.Combine(Programs.BaseDirectory, "CustomSetting.ini");

@@ -23,9 +23,11 @@ namespace HardwareMonitor.Tests
                 Programs.Shell(folder, "cat 'C:\\usr\\registeragent.bat' 'C:\\usr\\unregisteragent.bat'"));
             Assert.Equal("", Programs.Shell(folder, "ls | grep bin || true"));
 
-            // Without the new files the move throws and the program fails.
+            // Without the new files the move throws and the program fails, and the installed files stay.
             Programs.Mono(folder, "DeleteNetSnmpBat.exe", "", out exitCode);
             Assert.NotEqual(0, exitCode);
+            Assert.Equal("new register\nnew unregister\n",
+                Programs.Shell(folder, "cat 'C:\\usr\\registeragent.bat' 'C:\\usr\\unregisteragent.bat'"));
         }
 
         [Fact]
@@ -38,6 +40,8 @@ namespace HardwareMonitor.Tests
             Assert.Equal("", utils.ExecuteProgram("touch", marker));
             for (int i = 0; i < 50 && !File.Exists(marker); i++) System.Threading.Thread.Sleep(100);
             Assert.True(File.Exists(marker));
+            // Output past the pipe's buffer is read whole and returned.
+            Assert.Equal(20000, utils.ExecuteProgram("seq", "20000").Split('\n').Length - 1);
 
             Assert.Equal("", utils.ExecuteProgram("no-such-program", "", false));
         }

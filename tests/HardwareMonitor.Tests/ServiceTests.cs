@@ -18,9 +18,11 @@ namespace HardwareMonitor.Tests
     {
         static T ReadMapping<T>(string name)
         {
-            IntPtr view = Win32.MapViewOfFile(Win32.OpenFileMapping(31, false, name), 31, 0, 0, Marshal.SizeOf(typeof(T)));
+            IntPtr handle = Win32.OpenFileMapping(Win32.FileMapRead, false, name);
+            IntPtr view = Win32.MapViewOfFile(handle, Win32.FileMapRead, 0, 0, Marshal.SizeOf(typeof(T)));
             T value = (T)Marshal.PtrToStructure(view, typeof(T));
             Win32.UnmapViewOfFile(view);
+            MonitorItem.CloseHandle(handle);
             return value;
         }
 
@@ -156,12 +158,23 @@ namespace HardwareMonitor.Tests
                 Assert.Matches(@"D:\\ partition usage : \d+ % over the threshold : 0 %\.", events());
                 SharedMemory.GetPartitionStatusFromSharedMemory(ref diskStatus);
                 Assert.Equal(new[] { "C:\\", "D:\\" }, diskStatus.partitionStatus.Take(2).Select(p => p.drive));
+
+                // The readers close every handle they open: only the test's own CPU mapping is open.
+                Assert.Equal("1", Programs.Shell(folder, "ls -l /proc/" + Process.GetCurrentProcess().Id + "/fd | grep -c Global.HardwareMonitor").Trim());
+                // Another user may read the readings but not change them.
+                Assert.Equal("readable\nread-only\n", Programs.Shell(folder, "setpriv --reuid=65534 --regid=65534 --clear-groups sh -c '" +
+                    "cat /dev/shm/Global.HardwareMonitorMemoryStatus > /dev/null && echo readable; (echo >> /dev/shm/Global.HardwareMonitorMemoryStatus) 2>/dev/null || echo read-only'"));
             }
             finally
             {
                 Programs.Shell(folder, "kill -TERM " + service.Id);
                 Assert.True(service.WaitForExit(20000), output.ToString());
             }
+
+            // With the service stopped its mappings are gone, and a reader keeps what it had.
+            var keptMemory = new MonitorItem.MXMemoryStatus { totalSizeInMegaBytes = 7 };
+            SharedMemory.GetMemoryStatusFromSharedMemory(ref keptMemory);
+            Assert.Equal(7u, keptMemory.totalSizeInMegaBytes);
         }
     }
 }

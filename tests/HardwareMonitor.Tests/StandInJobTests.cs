@@ -52,7 +52,7 @@ namespace HardwareMonitor.Tests
             string shipped = File.ReadAllText(profile);
             File.WriteAllText(profile, shipped.Replace("DEV_2822", "DEV_0000"));
             Assert.Contains("Not Raid mode", Programs.Mono(folder, "GetCLIToolPath.exe", "", out exitCode));
-            File.WriteAllText(profile, shipped.Replace("PCI\\\\\\\\VEN_8086&DEV_2822", "None"));
+            File.WriteAllText(profile, shipped.Replace("PCI\\\\VEN_8086&DEV_2822", "None"));
             Assert.Contains("Device does not support Raid.", Programs.Mono(folder, "GetCLIToolPath.exe", "", out exitCode));
         }
 
@@ -121,6 +121,10 @@ namespace HardwareMonitor.Tests
             Assert.Equal(2, bios.Count);
             WMI.GetWMIValue("Win32_BIOS WHERE 1=1", "SMBIOSBIOSVersion", ref bios);
             Assert.Equal(2, bios.Count);
+            // An instance without the value adds an empty entry.
+            var connections = new List<string>();
+            WMI.GetWMIValue("Win32_NetworkAdapter", "NetConnectionID", ref connections);
+            Assert.Equal(new[] { "eth0", "", "vEthernet" }, connections);
 
             string deviceName = string.Empty;
             MonitorItem.GetDeviceName(ref deviceName);

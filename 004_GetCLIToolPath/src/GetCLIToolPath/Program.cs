@@ -89,9 +89,9 @@ namespace GetCLIToolPath
 
         public static void GetDriverVersionOfSATAController(string hardwareID, ref string driverVersion) {
            
-            // Escaped quotes keep the ID inside the WQL literal, and the trailing % matches it as
-            // a prefix.
-            string safeHardwareID = hardwareID == null ? null : hardwareID.Replace("'", "\\'");
+            // Escaped backslashes and quotes keep the ID as it is inside the WQL literal, and the
+            // trailing % matches it as a prefix.
+            string safeHardwareID = hardwareID == null ? null : hardwareID.Replace("\\", "\\\\").Replace("'", "\\'");
             string query = string.Format("SELECT * FROM Win32_PnPSignedDriver WHERE DeviceID LIKE '{0}%'", safeHardwareID);
 
             try

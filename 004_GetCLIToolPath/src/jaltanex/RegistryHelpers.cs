@@ -18,10 +18,14 @@ namespace jaltanex
             // rather than the redirected ones.
             RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 
-            // A null or empty path returns the hive root itself.
+            // A null or empty path returns the hive root itself; otherwise the root is closed once
+            // the subkey is open.
             if (!string.IsNullOrEmpty(keyPath))
             {
-                return localMachineKey.OpenSubKey(keyPath);
+                using (localMachineKey)
+                {
+                    return localMachineKey.OpenSubKey(keyPath);
+                }
             }
             else
                 return localMachineKey;
@@ -29,7 +33,11 @@ namespace jaltanex
 
         public static object GetRegistryValue(string keyPath, string keyName)
         {
-            return GetRegistryKey(keyPath).GetValue(keyName);
+            // A missing key reads as a missing value, null.
+            using (RegistryKey key = GetRegistryKey(keyPath))
+            {
+                return key?.GetValue(keyName);
+            }
 
         }
 
@@ -44,7 +52,10 @@ namespace jaltanex
             if (!string.IsNullOrEmpty(keyPath))
             {
                 // CreateSubKey opens the key writable and creates any missing part of the path.
-                return localMachineKey.CreateSubKey(keyPath);
+                using (localMachineKey)
+                {
+                    return localMachineKey.CreateSubKey(keyPath);
+                }
             }
 
             return localMachineKey;
@@ -52,7 +63,10 @@ namespace jaltanex
 
         public static void SetRegistryValue(string keyPath, string keyName, string value)
         {
-            SetRegistryKey(keyPath).SetValue(keyName, value);
+            using (RegistryKey key = SetRegistryKey(keyPath))
+            {
+                key.SetValue(keyName, value);
+            }
 
 
         }

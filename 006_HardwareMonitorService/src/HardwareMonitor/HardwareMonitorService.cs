@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.IO;
 using System.IO.Ports;
 using System.Text;
@@ -125,6 +126,9 @@ namespace HardwareMonitor
         int monitorNetworkCount;
 
         Utils utility;
+
+        CancellationTokenSource periodicTaskCancellation;
+        Task periodicTask;
 
         private System.ComponentModel.IContainer components;
 
@@ -442,11 +446,12 @@ namespace HardwareMonitor
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChangedCallback);
             NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(NetworkChangedCallback);
 
-            var task = PeriodicTaskFactory.Start(() =>
+            periodicTaskCancellation = new CancellationTokenSource();
+            periodicTask = PeriodicTaskFactory.Start(() =>
             {
                 TimerElapsed();
             
-            }, intervalInMilliseconds: _scanInterval * 1000);
+            }, intervalInMilliseconds: _scanInterval * 1000, cancelToken: periodicTaskCancellation.Token);
         }
 
         /// <summary>
@@ -462,6 +467,19 @@ namespace HardwareMonitor
         /// </summary>
         protected override void OnStop()
         {   
+            NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChangedCallback);
+            NetworkChange.NetworkAvailabilityChanged -= new NetworkAvailabilityChangedEventHandler(NetworkChangedCallback);
+
+            // The polling ends, and the tick under way finishes, before the mappings it writes are
+            // closed.
+            periodicTaskCancellation.Cancel();
+            try
+            {
+                periodicTask.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
             UninitializeSharedMemory();
         }
 
@@ -765,6 +783,8 @@ namespace HardwareMonitor
 
             sharedMemory.CloseSharedMemory(handleOfMainboardStatus, securityAttributesOfMainboardStatus);
 
+            sharedMemory.CloseSharedMemory(handleOfNetworkCount, securityAttributesOfNetworkCount);
+
             for (int i = 0; i < 50; i++)
             {
                 sharedMemory.CloseSharedMemory(handleOfNetworkStatus[i], securityAttributesOfNetworkStatus[i]);
@@ -772,7 +792,9 @@ namespace HardwareMonitor
 
             sharedMemory.CloseSharedMemory(handleOfSerialStatus, securityAttributesOfSerialStatus);
 
-            for (int i = 0; i < dataPoorOfRAIDItemCount; i++)
+            sharedMemory.CloseSharedMemory(handleOfRAIDItemCount, securityAttributesOfRAIDCount);
+
+            for (int i = 0; i < 26; i++)
                 sharedMemory.CloseSharedMemory(handleOfRaidStatus[i], securityAttributesOfRaidStatus[i]);
 
             sharedMemory.CloseSharedMemory(handleOfIntelRaidCount, securityAttributesOfIntelRaidCount);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using HardwareMonitor;
 using static HardwareMonitor.Alert;
 
@@ -15,7 +16,14 @@ namespace HardwareMonitorService
 
         public void AddTriggerAlert(ValueCheckerFactory triggerItem) => _triggerItemList.Add(triggerItem);
 
-        public void ClearTriggerAlert() => _triggerItemList.Clear();
+        /// <summary>
+        /// The checkers go without a Stop, so the count of alerts in force starts again.
+        /// </summary>
+        public void ClearTriggerAlert()
+        {
+            _triggerItemList.Clear();
+            ValueCheckerFactory._alertsInForce = 0;
+        }
 
         public void CheckValue()
         {
@@ -43,6 +51,12 @@ namespace HardwareMonitorService
         public WindowsEventLogger _serviceLogger = new WindowsEventLogger("Selmeria Proactive Monitoring Service", "System", 8919);
         public AlertSetting _triggerAlert;
         public int _value;
+
+        /// <summary>
+        /// Starts sent and not yet stopped, over every checker. They share the one relay or
+        /// program, so Stop goes out only when the last of them clears.
+        /// </summary>
+        internal static int _alertsInForce;
 
         public virtual void CheckValue() { }
 
@@ -109,6 +123,15 @@ namespace HardwareMonitorService
         /// </summary>
         public void PerformAlertOutput(int alertMode)
         {
+            if (alertMode == (int)AlertMode.Start)
+            {
+                Interlocked.Increment(ref _alertsInForce);
+            }
+            else if (alertMode == (int)AlertMode.Stop && Interlocked.Decrement(ref _alertsInForce) > 0)
+            {
+                return;
+            }
+
             string FileName = string.Empty;
             string Arguments = string.Empty;
             SetupIni setupIni = new SetupIni();
@@ -178,7 +201,8 @@ namespace HardwareMonitorService
                 }
                 else
                 {
-                    // Stop is sent only if this side sent Start in the current episode.
+                    // Stop is sent only if this side sent Start in the current episode, and goes
+                    // out once no other alert is in force.
                     if (!overAlertFlag)
                     {
                         PerformAlertOutput((int)AlertMode.Stop);                        
