@@ -3,7 +3,7 @@
  * call the hardware monitor makes before it creates its shared memory. It turns a security
  * descriptor string with a DACL of access-allowed entries, "D:(A;;GA;;;SY)(A;;GR;;;WD)", into
  * Windows' self-relative SECURITY_DESCRIPTOR, which the kernel32 stand-in's CreateFileMapping
- * reads and its LocalFree frees. Rights are GA, GR, GW, GX or a number; trustees SY, BA or WD.
+ * reads and its LocalFree frees. Rights are GA, GR, GW or GX; trustees SY, BA or WD.
  */
 #include <stdlib.h>
 #include <string.h>
@@ -30,13 +30,11 @@ static const struct {
     { "GA", GENERIC_ALL }, { "GR", GENERIC_READ }, { "GW", GENERIC_WRITE }, { "GX", 0x20000000u },
 };
 
-/* The mask of "GAGR..." or of a number, [s, s + n); 0 when a code is unknown. */
+/* The mask of "GAGR...", [s, s + n); 0 when a code is unknown. */
 static uint32_t parse_rights(const char *s, size_t n)
 {
     uint32_t mask = 0;
     size_t i, r;
-    if (n > 0 && s[0] >= '0' && s[0] <= '9')
-        return (uint32_t)strtoul(s, NULL, 0);
     for (i = 0; i + 1 < n; i += 2) {
         for (r = 0; r < sizeof rights / sizeof rights[0] && strncmp(s + i, rights[r].code, 2) != 0; r++)
             ;
@@ -54,6 +52,7 @@ BOOL ConvertStringSecurityDescriptorToSecurityDescriptor(const WCHAR *string, ui
     uint8_t *sd, *at;
     ACL *acl;
     size_t n, f, t;
+    uint32_t mask;
     int bad = 0;
 
     for (n = 0; string && string[n] && n + 1 < sizeof text; n++)
@@ -75,13 +74,13 @@ BOOL ConvertStringSecurityDescriptorToSecurityDescriptor(const WCHAR *string, ui
         for (t = 0; t < sizeof trustees / sizeof trustees[0] && strcmp(field[5], trustees[t].alias) != 0; t++)
             ;
         if (strcmp(field[0], "A") != 0 || *field[1] || t == sizeof trustees / sizeof trustees[0] ||
-            parse_rights(field[2], strlen(field[2])) == 0)
+            (mask = parse_rights(field[2], strlen(field[2]))) == 0)
             break;
         ACE *ace = (ACE *)at;
         SID *sid = (SID *)(ace + 1);
         ace->type = ACCESS_ALLOWED_ACE_TYPE;
         ace->size = (uint16_t)(sizeof(ACE) + sizeof(SID) + 4 * trustees[t].count);
-        ace->mask = parse_rights(field[2], strlen(field[2]));
+        ace->mask = mask;
         sid->revision = 1;
         sid->sub_authority_count = trustees[t].count;
         sid->authority[5] = trustees[t].authority;

@@ -195,9 +195,9 @@ static mode_t others_mode(const SECURITY_DESCRIPTOR *sd)
         if (ace->type != ACCESS_ALLOWED_ACE_TYPE || sid->sub_authority_count != 1 ||
             memcmp(sid->authority, world, sizeof world) != 0 || sub != 0)
             continue;
-        if (ace->mask & (GENERIC_ALL | GENERIC_READ | FILE_MAP_READ))
+        if (ace->mask & (GENERIC_ALL | GENERIC_READ))
             mode |= 0044;
-        if (ace->mask & (GENERIC_ALL | GENERIC_WRITE | FILE_MAP_WRITE))
+        if (ace->mask & (GENERIC_ALL | GENERIC_WRITE))
             mode |= 0022;
     }
     return mode;
@@ -232,7 +232,7 @@ void *CreateFileMapping(DWORD hFile, SECURITY_ATTRIBUTES *attrs, DWORD flProtect
     return new_handle(fd, sname, created);
 }
 
-/* FILE_MAP_READ alone opens the object read-only, as a user the DACL lets only read may. */
+/* Without FILE_MAP_WRITE the object opens read-only, as a user the DACL lets only read may. */
 void *OpenFileMapping(DWORD access, BOOL inherit, const WCHAR *name)
 {
     char *sname = shm_name(name);

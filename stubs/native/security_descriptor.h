@@ -14,7 +14,6 @@
 #define GENERIC_WRITE 0x40000000u
 #define GENERIC_ALL 0x10000000u
 #define FILE_MAP_WRITE 0x0002u
-#define FILE_MAP_READ 0x0004u
 
 typedef struct {
     uint8_t revision;
